@@ -1,0 +1,3 @@
+using Brarivo.Core.Networking;
+namespace Brarivo.Core.Updating;
+public sealed record InstallProgress(InstallStage Stage, TransferSnapshot? Transfer = null, int Done = 0, int Total = 0);

@@ -287,7 +287,7 @@ public sealed class HomeViewModel : ObservableObject
                  && !_autoUpdateCancelled
                  && _status.Installed is not null)
         {
-            await RunInstallAsync(_status.Installed.InstallPath, VerifyDepth.Changed, "Updating");
+            await RunInstallAsync(_status.Installed.InstallPath, VerifyDepth.Quick, "Updating");
         }
     }
 
@@ -306,13 +306,13 @@ public sealed class HomeViewModel : ObservableObject
         switch (status.State)
         {
             case GameState.NotInstalled:
-                if (status.Account == AccountProblem.NotSignedIn)
+                if (status.Account == AccountProblem.SignInRequired)
                 {
                     Action = PrimaryAction.SignIn;
                     StatusTitle = "Sign in to install";
                     StatusDetail = "Use the account you bought DEAD AIR with.";
                 }
-                else if (status.Account == AccountProblem.NoEntitlement)
+                else if (status.Account == AccountProblem.NoLicense)
                 {
                     Action = PrimaryAction.Buy;
                     StatusTitle = "DEAD AIR isn't on this account";
@@ -332,7 +332,7 @@ public sealed class HomeViewModel : ObservableObject
                 StatusDetail = $"{status.Installed!.Version} → {status.Latest!.Version}";
                 break;
 
-            case GameState.ReadyToPlay:
+            case GameState.Ready:
                 Action = PrimaryAction.Play;
                 StatusTitle = status.Offline ? "Offline mode" : "Ready to play";
                 StatusDetail = status.Message ?? (status.Installed is { } i ? $"Version {i.Version}" : "");
@@ -356,13 +356,13 @@ public sealed class HomeViewModel : ObservableObject
                 StatusDetail = status.Message ?? "Please try again later.";
                 break;
 
-            case GameState.NoContent:
+            case GameState.NoRelease:
                 Action = PrimaryAction.Retry;
                 StatusTitle = "No release on this channel";
                 StatusDetail = status.Message ?? "";
                 break;
 
-            case GameState.Preregistration:
+            case GameState.ComingSoon:
                 Action = PrimaryAction.Retry;
                 StatusTitle = "Releasing soon";
                 StatusDetail = status.Message ?? "";
@@ -382,7 +382,7 @@ public sealed class HomeViewModel : ObservableObject
                 await InstallAsync();
                 break;
             case PrimaryAction.Update:
-                await RunInstallAsync(_status!.Installed!.InstallPath, VerifyDepth.Changed, "Updating");
+                await RunInstallAsync(_status!.Installed!.InstallPath, VerifyDepth.Quick, "Updating");
                 break;
             case PrimaryAction.Play:
                 await PlayAsync();
@@ -446,7 +446,7 @@ public sealed class HomeViewModel : ObservableObject
         }
         else
         {
-            ok = await RunInstallAsync(path, VerifyDepth.Changed, "Installing");
+            ok = await RunInstallAsync(path, VerifyDepth.Quick, "Installing");
         }
 
         // Shortcuts point at files in the install, so only once it succeeded. A failed
@@ -665,7 +665,7 @@ public sealed class HomeViewModel : ObservableObject
         // The first launch installs required components, which may ask for permission.
         var stage = new Progress<PlayStage>(s =>
         {
-            if (s == PlayStage.InstallingPrerequisites)
+            if (s == PlayStage.Prerequisites)
             {
                 StatusTitle = "Installing required components…";
                 StatusDetail = "Only needed once. If Windows asks for permission, click Yes (check the taskbar if you don't see it).";
@@ -719,7 +719,7 @@ public sealed class HomeViewModel : ObservableObject
                 CurrentFile = t.ActiveFiles.Count > 0 ? t.ActiveFiles[0] : "";
                 break;
 
-            case InstallStage.Applying:
+            case InstallStage.Installing:
                 CanPause = false;
                 StageText = "Installing files…";
                 IsIndeterminate = false;
@@ -733,7 +733,7 @@ public sealed class HomeViewModel : ObservableObject
                 IsIndeterminate = true;
                 break;
 
-            case InstallStage.Complete:
+            case InstallStage.Done:
                 StageText = "Done";
                 Progress = 100;
                 break;

@@ -76,7 +76,7 @@ public static class ExistingInstalls
                 version = key?.GetValue("DisplayVersion") as string;
             }
             catch (Exception exception) when (
-                exception is UnauthorizedAccessException or SecurityException or IOException)
+                exception is UnauthorizedAccessException or SecurityException or IOException or PlatformNotSupportedException)
             {
                 // An unreadable hive contributes nothing; the other hives still count.
             }

@@ -27,14 +27,14 @@ public sealed class GameRunner(ILogger logger)
         var info = new FileInfo(exe);
         if (!info.Exists || info.Length != entry.Size || (info.Attributes & FileAttributes.ReparsePoint) != 0)
             throw new LauncherException(LauncherErrorKind.VerificationFailed, "The game files are incomplete.",
-                "Run Repair to restore them.", recoverable: true);
+                "Run Repair to restore them.", retryable: true);
 
         if (verifyHash && !FileHasher.HashesEqual(
             await FileHasher.HashFileAsync(exe, cancellationToken: cancellationToken).ConfigureAwait(false),
             entry.Sha256))
         {
             throw new LauncherException(LauncherErrorKind.VerificationFailed,
-                "The game executable has been modified or damaged.", "Run Repair to restore it.", recoverable: true);
+                "The game executable has been modified or damaged.", "Run Repair to restore it.", retryable: true);
         }
 
         // A second copy is not started while anything from this install is running.
@@ -54,7 +54,7 @@ public sealed class GameRunner(ILogger logger)
 
         var process = Process.Start(start)
             ?? throw new LauncherException(LauncherErrorKind.Unknown, "The game could not be started.",
-                "Try again, or run Repair.", recoverable: true);
+                "Try again, or run Repair.", retryable: true);
 
         logger.LogInformation("Started {Exe} (pid {Pid})", manifest.Executable, process.Id);
         IsRunning = true;
@@ -95,7 +95,7 @@ public sealed class GameRunner(ILogger logger)
             entry.Sha256))
         {
             throw new LauncherException(LauncherErrorKind.VerificationFailed,
-                "A required component failed verification.", "Run Repair and try again.", recoverable: true);
+                "A required component failed verification.", "Run Repair and try again.", retryable: true);
         }
 
         var start = new ProcessStartInfo(path)
@@ -111,7 +111,7 @@ public sealed class GameRunner(ILogger logger)
 
         using var process = Process.Start(start)
             ?? throw new LauncherException(LauncherErrorKind.Unknown,
-                "A required component could not be installed.", "Try again.", recoverable: true);
+                "A required component could not be installed.", "Try again.", retryable: true);
 
         await process.WaitForExitAsync(cancellationToken).ConfigureAwait(false);
         return process.ExitCode;

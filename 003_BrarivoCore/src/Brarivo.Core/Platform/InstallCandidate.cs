@@ -13,3 +13,12 @@ public sealed record InstallCandidate(
     /// <summary>An installation we cannot write to.</summary>
     public bool NeedsMove => !IsWritable;
 }
+
+/// <summary>How an existing copy was found.</summary>
+public enum InstallSource
+{
+    Launcher,
+    WebInstaller,
+    ExpectedPath,
+    GameFolder,
+}

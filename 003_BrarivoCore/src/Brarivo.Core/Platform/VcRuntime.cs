@@ -30,7 +30,7 @@ public static class VcRuntime
             return new Version(major, minor);
         }
         catch (Exception exception) when (
-            exception is System.Security.SecurityException or UnauthorizedAccessException or IOException)
+            exception is System.Security.SecurityException or UnauthorizedAccessException or IOException or PlatformNotSupportedException)
         {
             return null;
         }

@@ -87,7 +87,7 @@ public sealed class LauncherSelfUpdater
         var dir = Path.Combine(_updatesDir, SemVersion.Parse(release.Version).ToString());
         var package = Path.Combine(dir, "package.zip");
 
-        var tracker = new TransferTracker(release.Size, totalFiles: 1, skippedBytes: 0, skippedFiles: 0);
+        var tracker = new TransferTracker(release.Size, totalFiles: 1, alreadyCompletedBytes: 0, alreadyCompletedFiles: 0);
         tracker.FileStarted("launcher");
 
         await _downloader.DownloadAsync(new DownloadRequest

@@ -228,14 +228,14 @@ public sealed class GameInstaller
             // Reconcile what was counted up with the real cost of this file:
             // the full size, minus the patch that already counted in.
             tracker.AddBytes(action.TransferSize - transferred);
-            tracker.FileFinished(action.File.Path, success: true);
+            tracker.FileFinished(action.File.Path, completed: true);
             return true;
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             logger.LogWarning("Patch failed for {Path}: {Error}", action.File.Path, ex.Message);
             tracker.AddBytes(-transferred);
-            tracker.FileFinished(action.File.Path, success: false);
+            tracker.FileFinished(action.File.Path, completed: false);
             TryDelete(output + ".patched");
             return false;
         }

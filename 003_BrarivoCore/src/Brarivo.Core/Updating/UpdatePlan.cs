@@ -29,3 +29,9 @@ public sealed record FileAction(
         ? Patch!.PatchSize
         : File.Compression?.Size ?? File.Size;
 }
+
+public enum FileActionKind
+{
+    DownloadFull,
+    ApplyPatch,
+}

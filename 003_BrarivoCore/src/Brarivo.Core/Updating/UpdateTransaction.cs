@@ -58,7 +58,7 @@ public sealed class UpdateTransaction
         }
     }
 
-    public TransactionJournal Begin(string gameId, string fromVersion, GameManifest target)
+    public TransactionJournal Begin(string gameId, string? fromVersion, GameManifest target)
     {
         var current = ReadJournal();
         if (current is { Phase: TransactionPhase.Committing })

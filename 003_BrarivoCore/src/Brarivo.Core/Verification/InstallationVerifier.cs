@@ -3,6 +3,16 @@ using Brarivo.Manifest;
 
 namespace Brarivo.Core.Verification;
 
+/// <summary>How far a verification pass looks: that files exist; their sizes (and, planning an update, the recorded
+/// hashes of unchanged files); the hashes of what the game loads; the hashes of everything.</summary>
+public enum VerifyDepth
+{
+    Existence,
+    Quick,
+    Full,
+    Integrity,
+}
+
 /// <summary>One step of a verification pass, reported as it goes.</summary>
 public sealed record VerifyProgress(
     int FilesChecked,

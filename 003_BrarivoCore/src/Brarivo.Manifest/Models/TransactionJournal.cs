@@ -19,3 +19,26 @@ public sealed record TransactionJournal
 }
 
 public sealed record JournalOp(string Path, JournalOpKind Kind);
+
+public enum TransactionPhase
+{
+    Staging,
+    Committing,
+    Committed,
+    RolledBack,
+}
+
+public enum JournalOpKind
+{
+    Add,
+    Replace,
+    Remove,
+}
+
+/// <summary>What <see cref="UpdateTransaction.Recover"/> found and did.</summary>
+public enum RecoveryResult
+{
+    Nothing,
+    RolledBack,
+    InterruptedDownload,
+}

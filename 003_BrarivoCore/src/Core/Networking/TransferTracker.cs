@@ -71,4 +71,36 @@ public sealed class TransferTracker
             }
         }
     }
+    /// <summary>
+    /// Progress now. The current rate is measured over the last few seconds; the average and the estimate
+    /// leave out time spent paused, and a paused transfer reports no rate.
+    /// </summary>
+    public TransferSnapshot Snapshot()
+    {
+        lock (_lock)
+        {
+            var now = _clock.Elapsed;
+            var paused = _pausedAt is not null;
+            if (!paused)
+            {
+                _samples.Enqueue((now, _transferred));
+                while (_samples.Count > 2 && now - _samples.Peek().At > Window)
+                {
+                    _samples.Dequeue();
+                }
+            }
+
+            var oldest = _samples.Peek();
+            var span = (now - oldest.At).TotalSeconds;
+            var rate = paused || span <= 0 ? 0 : (_transferred - oldest.Bytes) / span;
+            var active = (now - _pausedTime - (paused ? now - _pausedAt!.Value : System.TimeSpan.Zero)).TotalSeconds;
+            var average = active > 0 ? _transferred / active : 0;
+            var left = System.Math.Max(0, TotalBytes - _completed);
+            var speed = rate > 0 ? rate : average;
+            System.TimeSpan? remaining = left == 0 ? System.TimeSpan.Zero
+                : speed > 0 && !paused ? System.TimeSpan.FromSeconds(left / speed) : null;
+            return new TransferSnapshot(TotalBytes, _completed, rate, average, remaining, TotalFiles, _completedFiles,
+                [.. _active], paused);
+        }
+    }
 }

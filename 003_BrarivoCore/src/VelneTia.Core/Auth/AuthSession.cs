@@ -145,7 +145,7 @@ public sealed class AuthSession(LauncherConfig config, ITokenStore store, ILogge
             redirect_uri = RedirectUri,
             client_id = ClientId,
             device_name = Environment.MachineName,
-        }), cancellable: false, cancellationToken).ConfigureAwait(false);
+        }), authenticate: false, cancellationToken).ConfigureAwait(false);
 
         if (response.StatusCode == HttpStatusCode.BadRequest)
         {
@@ -192,7 +192,7 @@ public sealed class AuthSession(LauncherConfig config, ITokenStore store, ILogge
         {
             client_id = ClientId,
             device_name = Environment.MachineName,
-        }), cancellable: false, cancellationToken).ConfigureAwait(false);
+        }), authenticate: false, cancellationToken).ConfigureAwait(false);
 
         await SecureHttpClient.EnsureSuccessAsync(response).ConfigureAwait(false);
 
@@ -230,7 +230,7 @@ public sealed class AuthSession(LauncherConfig config, ITokenStore store, ILogge
         {
             grant_type = "device_code",
             device_code = device.DeviceCode,
-        }), cancellable: false, cancellationToken).ConfigureAwait(false);
+        }), authenticate: false, cancellationToken).ConfigureAwait(false);
 
         if (response.StatusCode == HttpStatusCode.BadRequest)
         {
@@ -303,7 +303,7 @@ public sealed class AuthSession(LauncherConfig config, ITokenStore store, ILogge
             {
                 grant_type = "refresh_token",
                 refresh_token = current.RefreshToken,
-            }), cancellable: false, cancellationToken).ConfigureAwait(false);
+            }), authenticate: false, cancellationToken).ConfigureAwait(false);
 
             if (response.StatusCode is HttpStatusCode.Unauthorized or HttpStatusCode.BadRequest)
             {
@@ -338,7 +338,7 @@ public sealed class AuthSession(LauncherConfig config, ITokenStore store, ILogge
         try
         {
             using var _ = await Http.SendAsync(Post("auth/logout", new { refresh_token = current.RefreshToken }),
-                cancellable: false, cancellationToken).ConfigureAwait(false);
+                authenticate: false, cancellationToken).ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is HttpRequestException or TimeoutException or LauncherException or TaskCanceledException)
         {
@@ -369,7 +369,7 @@ public sealed class AuthSession(LauncherConfig config, ITokenStore store, ILogge
         try
         {
             using var response = await Http.SendAsync(Post("auth/game-handoff", new { }),
-                cancellable: true, attempt.Token).ConfigureAwait(false);
+                authenticate: true, attempt.Token).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)
             {
                 logger.LogInformation("Game sign-in handoff refused ({Status})", (int)response.StatusCode);
@@ -434,4 +434,13 @@ public sealed class AuthSession(LauncherConfig config, ITokenStore store, ILogge
     };
 
     private SecureHttpClient Http => _http ?? throw new InvalidOperationException("AuthSession is not attached to an HTTP client.");
+}
+
+/// <summary>Where a device sign-in stands.</summary>
+public enum DevicePollResult
+{
+    Pending,
+    Approved,
+    Denied,
+    Expired,
 }

@@ -39,13 +39,10 @@ public sealed class FileDownloader
                 await AttemptAsync(request, onBytes, cancellationToken).ConfigureAwait(false);
                 return;
             }
-            catch (Exception ex) when (attempt < _options.MaxAttempts && IsTransient(ex, cancellationToken))
+            catch (Exception ex) when (attempt < _options.MaxNetworkAttempts && IsTransient(ex, cancellationToken))
             {
-                int exponent = Math.Min(attempt, 20);
-                double delay = Math.Min(_options.MaxDelay.TotalSeconds, _options.InitialDelay.TotalSeconds * Math.Pow(_options.Multiplier, exponent));
-                delay *= Random.Shared.NextDouble() * _options.Jitter;
                 _logger.LogWarning("Download attempt {Attempt} failed for {Path}: {Message}; retrying", attempt + 1, request.DisplayPath, ex.Message);
-                await Task.Delay(TimeSpan.FromSeconds(delay), cancellationToken).ConfigureAwait(false);
+                await Task.Delay(Backoff.Delay(attempt, _options.BackoffBase), cancellationToken).ConfigureAwait(false);
             }
         }
     }
@@ -236,7 +233,7 @@ public sealed class FileDownloader
         }
         return ex switch
         {
-            LauncherException launcher => launcher.Kind is LauncherErrorKind.Network or LauncherErrorKind.Timeout or LauncherErrorKind.Server,
+            LauncherException launcher => launcher.Kind is LauncherErrorKind.Network or LauncherErrorKind.Timeout or LauncherErrorKind.ServerUnavailable,
             HttpRequestException http => http.StatusCode is not { } code || code >= HttpStatusCode.InternalServerError || code is HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests,
             TimeoutException or System.Net.Sockets.SocketException => true,
             IOException io => io is not FileNotFoundException and not DirectoryNotFoundException and not PathTooLongException && !IsDiskFull(io),

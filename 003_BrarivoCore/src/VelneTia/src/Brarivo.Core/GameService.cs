@@ -88,7 +88,7 @@ public sealed class GameService
             server = await api.GetStatusAsync(cancellationToken).ConfigureAwait(false);
         }
         catch (LauncherException ex) when (ex.Kind is LauncherErrorKind.Offline
-            or LauncherErrorKind.Network or LauncherErrorKind.Server)
+            or LauncherErrorKind.Network or LauncherErrorKind.ServerUnavailable)
         {
             logger.LogInformation("Update server unreachable: {Reason}", ex.Title);
         }
@@ -103,7 +103,7 @@ public sealed class GameService
         if (server is { IsMaintenance: true })
         {
             return new GameStatus(
-                installed is null ? GameState.Unreachable : GameState.Ready,
+                installed is null ? GameState.Maintenance : GameState.Ready,
                 installed,
                 null,
                 false,
@@ -119,7 +119,6 @@ public sealed class GameService
         var comingSoon = false;
         var emptyChannels = 0;
 
-        if (server is not null)
         {
             foreach (var channel in selected)
             {
@@ -129,7 +128,7 @@ public sealed class GameService
                     found.Add(fetched.Value);
                     if (fetched.FromCache) anyFromCache = true; else anyLive = true;
                 }
-                catch (LauncherException ex) when (ex.Kind is LauncherErrorKind.AccountRequired
+                catch (LauncherException ex) when (ex.Kind is LauncherErrorKind.NotSignedIn
                     or LauncherErrorKind.NoLicense)
                 {
                     account = ex.Kind == LauncherErrorKind.NoLicense
@@ -215,25 +214,25 @@ public sealed class GameService
             SemVersion.Parse(latestRelease.MinimumLauncherVersion) > launcherVersion)
         {
             return new GameStatus(GameState.LauncherUpdateRequired, installed, latestRelease, false,
-                "This update needs a newer launcher.", recovery, Advertisements: latestAdvertisements);
+                "This update needs a newer launcher.", recovery, ChannelReleases: latestAdvertisements);
         }
 
         if (installed is null)
         {
             return new GameStatus(GameState.NotInstalled, null, latestRelease, offline,
                 offline ? "Connect to the internet to install." : null, recovery,
-                Advertisements: latestAdvertisements);
+                ChannelReleases: latestAdvertisements);
         }
 
         if (latestRelease is null || offline)
         {
             return new GameStatus(GameState.Ready, installed, latestRelease, true,
-                "Offline — playing the installed version.", recovery, Advertisements: latestAdvertisements);
+                "Offline — playing the installed version.", recovery, ChannelReleases: latestAdvertisements);
         }
 
         var update = latestRelease.ReleaseId != installed.ReleaseId;
         return new GameStatus(update ? GameState.UpdateAvailable : GameState.Ready, installed,
-            latestRelease, false, null, recovery, Advertisements: latestAdvertisements);
+            latestRelease, false, null, recovery, ChannelReleases: latestAdvertisements);
     }
 
     /// <summary>
@@ -443,7 +442,7 @@ public sealed class GameService
         Dictionary<string, string>? environment = accountHandoff is null
             ? null
             : new Dictionary<string, string> { ["BRARIVO_ACCOUNT_HANDOFF"] = accountHandoff };
-        await runner.LaunchAsync(manifest, layout.Root, environment: environment, cancellationToken: cancellationToken)
+        await runner.LaunchAsync(manifest, layout.Root, [], verifyHash: false, environment: environment, cancellationToken: cancellationToken)
             .ConfigureAwait(false);
     }
 

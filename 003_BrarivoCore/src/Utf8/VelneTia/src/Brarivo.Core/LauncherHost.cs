@@ -105,7 +105,7 @@ public sealed class LauncherHost : IDisposable
         Auth = new AuthSession(config, tokens, loggerFactory.CreateLogger<AuthSession>());
         Http = new SecureHttpClient(config.CreatePolicy(), config.ApiBaseUrl, Auth,
                                     userAgent: $"VelneTia/{Version}",
-                                    maxConcurrent: Math.Max(8, Settings.MaxConcurrentDownloads * 2));
+                                    maxConnectionsPerServer: Math.Max(8, Settings.MaxConcurrentDownloads * 2));
         Auth.Attach(Http);
 
         Api = new LauncherApiClient(config, Http, paths.Cache, loggerFactory.CreateLogger<LauncherApiClient>());
@@ -132,7 +132,7 @@ public sealed class LauncherHost : IDisposable
     }
 
     /// <summary>A downloader wired to the shared client, the live bandwidth cap, and the pause gate.</summary>
-    public FileDownloader CreateDownloader() => new(Http, LoggerFactory.CreateLogger<FileDownloader>(), limiter: Limiter, pauseGate: Pause);
+    public FileDownloader CreateDownloader() => new(Http, LoggerFactory.CreateLogger<FileDownloader>(), limiter: Limiter, pause: Pause);
 
     /// <summary>
     /// The install service. No patch appliers ship yet, so only file-list downloads work.

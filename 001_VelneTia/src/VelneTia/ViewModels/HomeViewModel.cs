@@ -388,7 +388,7 @@ public sealed class HomeViewModel : ObservableObject
                 await PlayAsync();
                 break;
             case PrimaryAction.UpdateLauncher:
-                await _main.CheckLauncherUpdateAsync(silent: true);
+                await _main.CheckLauncherUpdateAsync(userInitiated: false);
                 break;
             case PrimaryAction.Retry:
                 await RefreshAsync();
@@ -414,7 +414,7 @@ public sealed class HomeViewModel : ObservableObject
         var settings = _host.Settings;
         var dialog = new InstallLocationDialogViewModel(
             InstallPaths.Default(settings), release.TotalSize,
-            "Please select an install location", "Install", changeable: true,
+            "Please select an install location", "Install", showOptions: true,
             settings.CreateDesktopShortcut, settings.CreateStartMenuShortcut, settings.AutoUpdateGame);
         if (!await _main.ShowDialogAsync(dialog))
             return;
@@ -485,7 +485,7 @@ public sealed class HomeViewModel : ObservableObject
             // Protected source: the game can't be updated in place, so pick somewhere
             // writable instead.
             var move = new InstallLocationDialogViewModel(InstallPaths.Default(_host.Settings),
-                release.TotalSize, "Move DEAD AIR", "Move here", changeable: false, desktopShortcut: true, startMenuShortcut: true, autoUpdate: true);
+                release.TotalSize, "Move DEAD AIR", "Move here", showOptions: false, createDesktopShortcut: true, createStartMenuShortcut: true, autoUpdateGame: true);
             if (!await _main.ShowDialogAsync(new ConfirmDialogViewModel(
                     "Protected folder",
                     $"DEAD AIR is at {candidate.Path}, but that folder needs administrator rights to update. Choose a writable folder and the launcher will copy the game there.",
@@ -524,7 +524,7 @@ public sealed class HomeViewModel : ObservableObject
 
         var dialog = new InstallLocationDialogViewModel(InstallPaths.Default(_host.Settings),
             release.TotalSize, "Please select an install location", "Move here",
-            changeable: false, desktopShortcut: true, startMenuShortcut: true, autoUpdate: true);
+            showOptions: false, createDesktopShortcut: true, createStartMenuShortcut: true, autoUpdateGame: true);
         if (!await _main.ShowDialogAsync(dialog))
             return;
 
@@ -648,7 +648,7 @@ public sealed class HomeViewModel : ObservableObject
         }
         else
         {
-            var dialog = new InstallLocationDialogViewModel(InstallPaths.Default(_host.Settings), release.TotalSize, "Please select an install location", "Move here", changeable: false, desktopShortcut: true, startMenuShortcut: true, autoUpdate: true);
+            var dialog = new InstallLocationDialogViewModel(InstallPaths.Default(_host.Settings), release.TotalSize, "Please select an install location", "Move here", showOptions: false, createDesktopShortcut: true, createStartMenuShortcut: true, autoUpdateGame: true);
             if (!await _main.ShowDialogAsync(dialog))
                 return;
 
@@ -680,7 +680,7 @@ public sealed class HomeViewModel : ObservableObject
 
         try
         {
-            var handoff = await _host.Auth.CreateGameHandoffAsync();
+            var handoff = await _host.Auth.CreateGameHandoffAsync(CancellationToken.None);
             await _host.Game.PlayAsync(_host.Settings, default, stage, handoff);
             if (!_host.Runner.IsRunning)
                 return;
@@ -837,4 +837,18 @@ public sealed class HomeViewModel : ObservableObject
         { TotalHours: < 1 } r => $"{(int)r.TotalMinutes}m {r.Seconds:00}s left",
         TimeSpan r => $"{(int)r.TotalHours}h {r.Minutes:00}m left",
     };
+}
+
+/// <summary>What the Home page's one button does.</summary>
+public enum PrimaryAction
+{
+    None,
+    Install,
+    Update,
+    Play,
+    Playing,
+    Retry,
+    UpdateLauncher,
+    SignIn,
+    Buy,
 }

@@ -41,6 +41,9 @@ public sealed partial class LibraryViewModel : ObservableObject
         ? "Signed in as " + (_host.Auth.DisplayName ?? "your Brarivo Studios account")
         : "Sign in with your Brarivo Studios account to install and update your games.";
 
+    /// <summary>Whether the account's games are known, so the badge has something to say.</summary>
+    public bool HasOwnership => _owned is not null;
+
     public string OwnershipText => _owned switch
     {
         true => "IN YOUR LIBRARY",

@@ -311,7 +311,7 @@ public sealed class MainViewModel : ObservableObject
 
             await Dispatcher.UIThread.InvokeAsync(() =>
             {
-                dialog.Close(accept: true);
+                dialog.Close(accepted: true);
                 OnPropertyChanged(nameof(AccountText));
                 Settings.Refresh();
                 ShowToast($"Signed in as {_host.Auth.DisplayName ?? "your Brarivo Studios account"}.");

@@ -101,7 +101,7 @@ public sealed class GameRunner(ILogger logger)
         var start = new ProcessStartInfo(path)
         {
             UseShellExecute = true,
-            Verb = "runas",
+            Verb = OperatingSystem.IsWindows() ? "runas" : "", // elevation is a Windows verb; elsewhere there is only "open"
             WorkingDirectory = Path.GetDirectoryName(path)!,
             ErrorDialog = OwnerWindow != 0,
             ErrorDialogParentHandle = OwnerWindow,

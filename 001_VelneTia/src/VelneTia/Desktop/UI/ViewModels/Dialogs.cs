@@ -54,9 +54,9 @@ public sealed partial class ErrorDialogViewModel : DialogViewModel
 /// <summary>Asks the user to confirm an action before it happens.</summary>
 public sealed partial class ConfirmDialogViewModel : DialogViewModel
 {
-    public ConfirmDialogViewModel(string title, string message, string confirm, string cancel = "Cancel", bool danger = false)
+    public ConfirmDialogViewModel(string title, string message, string confirm, string cancel = "Cancel", bool destructive = false)
     {
-        Title = title; Message = message; ConfirmText = confirm; CancelText = cancel; IsDanger = danger;
+        Title = title; Message = message; ConfirmText = confirm; CancelText = cancel; IsDanger = destructive;
         ConfirmCommand = new RelayCommand(() => Close(true));
         CancelCommand = new RelayCommand(() => Close(false));
     }

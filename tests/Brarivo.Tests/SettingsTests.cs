@@ -1,0 +1,71 @@
+namespace Brarivo.Tests;
+
+/// <summary>The Settings page over a real LauncherHost, as the launcher joins it.</summary>
+public class SettingsTests
+{
+    [Fact]
+    public Task A_toggle_and_a_dropdown_are_saved_and_survive_a_new_launcher() => LauncherUi.RunAsync(async () =>
+    {
+        await using var server = await StandIn.StartAsync();
+        var profile = StandIn.TempFolder();
+        var ui = await LauncherUi.StartAsync(server, host: server.NewHost(profile));
+        var settings = ui.Main.Settings;
+
+        settings.AutoUpdateGame = false;
+        settings.SelectedParallelDownloads = settings.ParallelDownloadOptions.Single(o => o.Value == 8);
+        settings.SelectedBandwidth = settings.BandwidthOptions.Single(o => o.Label == "5 MB/s");
+
+        Assert.Equal(5L << 20, ui.Host.Limiter.BytesPerSecond);
+        using var again = server.NewHost(profile);
+        Assert.False(again.Settings.AutoUpdateGame);
+        Assert.Equal(8, again.Settings.MaxConcurrentDownloads);
+        Assert.Equal(5L << 20, again.Settings.DownloadLimit);
+    });
+
+    [Fact]
+    public Task Several_channels_can_be_followed_the_last_one_cannot_be_left_and_Home_checks_them() => LauncherUi.RunAsync(async () =>
+    {
+        await using var server = await StandIn.StartAsync();
+        var beta = Path.Combine(server.GameFolder, "beta", "1.1.0-beta.1");
+        StandIn.CopyFolder(Path.Combine(server.GameFolder, "stable", "1.0.0"), beta);
+        var ui = await LauncherUi.StartAsync(server);
+        var settings = ui.Main.Settings;
+        Assert.False(settings.HasChannelWarning);
+
+        settings.Channels.Single(c => c.Value == "beta").IsSelected = true;
+        Assert.Equal(["stable", "beta"], ui.Host.Settings.Channels);
+        Assert.True(settings.HasChannelWarning);
+        await ui.Home.RefreshAsync();
+        Assert.Equal(["1.0.0", "1.1.0-beta.1"], ui.Home.ChannelBuilds.Select(b => b.Release.Version));
+
+        settings.Channels.Single(c => c.Value == "stable").IsSelected = false;
+        settings.Channels.Single(c => c.Value == "beta").IsSelected = false;
+        Assert.Equal(["beta"], ui.Host.Settings.Channels);
+        Assert.True(settings.Channels.Single(c => c.Value == "beta").IsSelected);
+    });
+
+    [Fact]
+    public Task Sign_out_clears_the_session() => LauncherUi.RunAsync(async () =>
+    {
+        await using var server = await StandIn.StartAsync();
+        var ui = await LauncherUi.StartAsync(server);
+        Assert.True(ui.Main.Settings.IsSignedIn);
+
+        await ui.Main.Settings.SignOutCommand.ExecuteAsync(null);
+
+        Assert.False(ui.Host.Auth.IsSignedIn);
+        Assert.False(File.Exists(ui.Host.Paths.Tokens));
+        await LauncherUi.UntilAsync(() => ui.Main.AccountText == "Sign in" && ui.Home.PrimaryText == "SIGN IN", "the launcher to show signed out");
+    });
+
+    [Fact]
+    public Task Checking_for_launcher_updates_with_none_published_says_so() => LauncherUi.RunAsync(async () =>
+    {
+        await using var server = await StandIn.StartAsync();
+        var ui = await LauncherUi.StartAsync(server);
+
+        await ui.Main.Settings.CheckLauncherUpdateCommand.ExecuteAsync(null);
+
+        Assert.Equal("Couldn't check for updates", ui.Main.Toast);
+    });
+}

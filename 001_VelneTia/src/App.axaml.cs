@@ -38,8 +38,10 @@ public partial class App : Application
             var host = new LauncherHost(config, paths, new FileTokenStore(paths.Tokens), loggerFactory);
             var main = new MainViewModel(host) { ExitApplication = () => desktop.Shutdown() };
             desktop.MainWindow = new MainWindow { DataContext = main };
+            var instance = SingleInstance.Listen(main);
             desktop.Exit += (_, _) =>
             {
+                instance.Dispose();
                 host.Dispose();
                 loggerFactory.Dispose();
             };

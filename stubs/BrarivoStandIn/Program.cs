@@ -4,7 +4,7 @@
 // stand-in's own ECDSA key (signing-key.pem; its public key is in stubs/launcher.config.json). Nothing is canned,
 // and an account owns nothing until a test's own call grants it a game.
 //
-//   dotnet run --project stubs/BrarivoStandIn -- --port 5080 --data stubs/data [--token-lifetime 3600] [--key file.pem]
+//   dotnet run --project stubs/BrarivoStandIn -- --port 5080 --data stubs/data [--token-lifetime 3600] [--device-lifetime 600] [--key file.pem]
 //
 // Data folder:
 //   status.json                               {"maintenance":false,"message":null,"minimumLauncherVersion":"1.0.0"}

@@ -6,6 +6,7 @@ using VelneTia.Views;
 namespace Brarivo.Tests;
 
 /// <summary>The launcher's jobs through MainViewModel and HomeViewModel as the window joins them.</summary>
+[Collection("launcher")]
 public class LauncherTests
 {
     [Fact]

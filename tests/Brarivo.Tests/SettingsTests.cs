@@ -1,6 +1,7 @@
 namespace Brarivo.Tests;
 
 /// <summary>The Settings page over a real LauncherHost, as the launcher joins it.</summary>
+[Collection("launcher")]
 public class SettingsTests
 {
     [Fact]

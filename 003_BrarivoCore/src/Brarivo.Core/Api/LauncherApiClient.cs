@@ -44,8 +44,16 @@ public sealed class LauncherApiClient(LauncherConfig config, SecureHttpClient ht
         }
 
         var release = Parse<ReleaseInfo>(body);
-        Directory.CreateDirectory(cacheDirectory);
-        AtomicFile.WriteAllText(cache, JsonSerializer.Serialize(release, Json));
+        try
+        {
+            Directory.CreateDirectory(cacheDirectory);
+            AtomicFile.WriteAllText(cache, JsonSerializer.Serialize(release, Json));
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            // Another check is writing the same entry; the cache only has to hold one good answer.
+            logger.LogInformation("Could not cache the {Channel} release: {Reason}", channel, ex.Message);
+        }
         return new Cached<ReleaseInfo>(release, false, DateTimeOffset.UtcNow);
     }
 

@@ -39,11 +39,11 @@ public sealed class StandIn : IAsyncDisposable
         with { ApiBaseUrl = BaseUrl, StoreUrl = BaseUrl + "/store/dead-air" };
 
     /// <summary>A LauncherHost as the launcher's start builds it, over its own profile folder.</summary>
-    public LauncherHost NewHost(string? profile = null, string version = "1.0.0")
+    public LauncherHost NewHost(string? profile = null, string version = "1.0.0", string? installDirectory = null)
     {
         var paths = new AppPaths(profile ?? TempFolder());
         return new LauncherHost(Config, paths, new FileTokenStore(paths.Tokens), NullLoggerFactory.Instance,
-            SemVersion.Parse(version), TempFolder());
+            SemVersion.Parse(version), installDirectory ?? TempFolder());
     }
 
     /// <summary>Signs <paramref name="host"/> in the way the browser would: the sign-in page's redirect is the callback.</summary>

@@ -248,6 +248,20 @@ public class EngineTests
     }
 
     [Fact]
+    public void A_missing_damaged_or_unsafe_launcher_configuration_is_refused_with_its_reason()
+    {
+        var folder = StandIn.TempFolder();
+        var path = Path.Combine(folder, LauncherConfig.FileName);
+        Assert.Contains("missing", Assert.Throws<LauncherException>(() => LauncherConfig.Load(path)).Title);
+        File.WriteAllText(path, "{ \"apiBaseUrl\": ");
+        Assert.Contains("damaged", Assert.Throws<LauncherException>(() => LauncherConfig.Load(path)).Title);
+        File.WriteAllText(path, """{ "apiBaseUrl": "http://api.brarivo.com", "trustedKeys": { "k": "AAAA" } }""");
+        Assert.Contains("HTTPS", Assert.Throws<LauncherException>(() => LauncherConfig.Load(path)).Advice);
+        File.WriteAllText(path, """{ "apiBaseUrl": "https://api.brarivo.com" }""");
+        Assert.Contains("signing keys", Assert.Throws<LauncherException>(() => LauncherConfig.Load(path)).Advice);
+    }
+
+    [Fact]
     public void A_corrupt_settings_file_reads_as_defaults()
     {
         var paths = new AppPaths(StandIn.TempFolder());

@@ -1,5 +1,7 @@
 using Avalonia.Controls;
 using Brarivo.Core;
+using Brarivo.Core.Updating;
+using Microsoft.Extensions.Logging.Abstractions;
 using VelneTia.ViewModels;
 using VelneTia.Views;
 
@@ -147,6 +149,55 @@ public class LauncherTests
         await ui.Home.RepairAsync();
         Assert.Equal("level one, patched", File.ReadAllText(Path.Combine(folder, "Content", "level01.dat")));
         Assert.Equal("Repair complete.", ui.Main.Toast);
+
+        // An update that died half-way through swapping files is undone at the next check.
+        var layout = new InstallLayout(folder);
+        var crashed = new UpdateTransaction(layout, NullLogger.Instance);
+        var journal = crashed.Begin("dead-air", "1.1.0", (await layout.ReadInstalledManifestAsync())! with { ReleaseId = "stable-1.2.0" });
+        Directory.CreateDirectory(Path.Combine(layout.Staging("stable-1.2.0"), "Content"));
+        File.WriteAllText(Path.Combine(layout.Staging("stable-1.2.0"), "Content", "level01.dat"), "half-way");
+        crashed.Commit(journal, ["Content/level01.dat"], []);
+        await ui.Home.RefreshAsync();
+        Assert.Contains("interrupted update was undone", ui.Main.Toast);
+        Assert.Equal("level one, patched", File.ReadAllText(Path.Combine(folder, "Content", "level01.dat")));
+
+        // Offline, repair only verifies and reports.
+        File.WriteAllText(Path.Combine(folder, "Content", "level01.dat"), "level one, damaged");
+        await server.DisposeAsync();
+        await ui.Home.RefreshAsync();
+        await ui.Home.RepairAsync();
+        Assert.Equal("1 file(s) need repair. Connect to the internet and click Repair.", ui.Main.Toast);
+    });
+
+    [Fact]
+    public Task A_download_pauses_resumes_and_when_cancelled_is_kept_for_the_next_install() => LauncherUi.RunAsync(async () =>
+    {
+        await using var server = await StandIn.StartAsync();
+        File.WriteAllBytes(Path.Combine(server.GameFolder, "stable", "1.0.0", "files", "Content", "big.pak"), new byte[3 << 20]);
+        var ui = await LauncherUi.StartAsync(server);
+        ui.Main.Settings.SelectedBandwidth = ui.Main.Settings.BandwidthOptions.Single(o => o.Label == "1 MB/s");
+        var folder = Path.Combine(StandIn.TempFolder(), "DEAD AIR");
+
+        var install = ui.Home.PrimaryCommand.ExecuteAsync(null);
+        var dialog = await ui.DialogAsync<InstallLocationDialogViewModel>();
+        dialog.Path = folder;
+        dialog.ConfirmCommand.Execute(null);
+        await LauncherUi.UntilAsync(() => ui.Home.PauseCommand.CanExecute(null), "the download to start");
+        ui.Home.PauseCommand.Execute(null);
+        Assert.Equal(("Resume", "Paused"), (ui.Home.PauseText, ui.Home.StageText));
+        ui.Home.PauseCommand.Execute(null);
+        Assert.False(ui.Host.Pause.IsPaused);
+        await LauncherUi.UntilAsync(() => Directory.EnumerateFiles(folder, "big.pak.part", SearchOption.AllDirectories).Any(), "a part file");
+        ui.Home.CancelCommand.Execute(null);
+        await install;
+
+        Assert.Contains("cancelled. Downloaded data is kept", ui.Main.Toast);
+        Assert.Equal("INSTALL", ui.Home.PrimaryText);
+        Assert.NotEmpty(Directory.EnumerateFiles(folder, "big.pak.part", SearchOption.AllDirectories));
+
+        ui.Main.Settings.SelectedBandwidth = ui.Main.Settings.BandwidthOptions[0];
+        await ui.InstallAsync(folder);
+        Assert.Equal(3 << 20, new FileInfo(Path.Combine(folder, "Content", "big.pak")).Length);
     });
 
     [Fact]

@@ -11,11 +11,7 @@ public static class Platform
     public static bool OpenUrl(string url) => Open(url);
 
     /// <summary>Shows <paramref name="path"/> in the file manager; false when nothing could show it.</summary>
-    public static bool OpenFolder(string path)
-    {
-        Directory.CreateDirectory(path);
-        return Open(path);
-    }
+    public static bool OpenFolder(string path) => Open(path);
 
     private static bool Open(string target)
     {

@@ -16,7 +16,8 @@ public static class ReleaseChannels
     {
         var wanted = (channels ?? []).Select(c => c?.Trim().ToLowerInvariant()).ToHashSet();
         var selected = All.Where(wanted.Contains).ToList();
-        if (selected.Count == 0) selected.Add(IsValid(fallback?.Trim().ToLowerInvariant()) ? fallback!.Trim().ToLowerInvariant() : Stable);
+        var fallbackChannel = fallback?.Trim().ToLowerInvariant();
+        if (selected.Count == 0) selected.Add(IsValid(fallbackChannel) ? fallbackChannel! : Stable);
         return selected;
     }
 

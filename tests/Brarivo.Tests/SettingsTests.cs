@@ -69,4 +69,22 @@ public class SettingsTests
 
         Assert.Equal("Couldn't check for updates", ui.Main.Toast);
     });
+
+    [Fact]
+    public Task A_launcher_package_that_fails_its_SHA256_leaves_the_launcher_on_its_pages() => LauncherUi.RunAsync(async () =>
+    {
+        await using var server = await StandIn.StartAsync();
+        server.Write("launcher/stable/1.1.0.zip", "the 1.1.0 launcher package");
+        var host = server.NewHost();
+        // A download of 1.1.0 begun from other bytes: resumed, it does not match the published SHA-256.
+        var package = Path.Combine(host.Paths.LauncherUpdates, "1.1.0", "package.zip");
+        Directory.CreateDirectory(Path.GetDirectoryName(package)!);
+        File.WriteAllText(Brarivo.Core.Networking.FileDownloader.PartPath(package), "other bytes");
+
+        var ui = await LauncherUi.StartAsync(server, host: host);
+
+        Assert.False(ui.Main.IsUpdatingLauncher);
+        Assert.Equal("INSTALL", ui.Home.PrimaryText);
+        Assert.False(File.Exists(package));
+    });
 }

@@ -240,6 +240,11 @@ public sealed class MainViewModel : ObservableObject
 
     public void ShowToast(string message)
     {
+        if (!Dispatcher.UIThread.CheckAccess())
+        {
+            Dispatcher.UIThread.Invoke(() => ShowToast(message));
+            return;
+        }
         Toast = message;
         _toastTimer?.Stop();
         _toastTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(6) };
@@ -422,7 +427,7 @@ public sealed class MainViewModel : ObservableObject
                 helper?.Dispose();
             }
         }
-        catch (Exception ex) when (ex is LauncherException or HttpRequestException or IOException)
+        catch (Exception ex) when (ex is LauncherException or HttpRequestException or IOException or DownloadVerificationException)
         {
             IsUpdatingLauncher = false;
             var status = ex is HttpRequestException { StatusCode: { } code }

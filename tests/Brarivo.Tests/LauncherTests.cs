@@ -170,6 +170,28 @@ public class LauncherTests
     });
 
     [Fact]
+    public Task An_automatic_update_that_fails_and_is_not_retried_is_not_started_again() => LauncherUi.RunAsync(async () =>
+    {
+        await using var server = await StandIn.StartAsync();
+        var ui = await LauncherUi.StartAsync(server);
+        var folder = Path.Combine(StandIn.TempFolder(), "DEAD AIR");
+        await ui.InstallAsync(folder);
+        StandIn.CopyFolder(Path.Combine(server.GameFolder, "stable", "1.0.0"), Path.Combine(server.GameFolder, "stable", "1.1.0"));
+        File.WriteAllText(Path.Combine(server.GameFolder, "stable", "1.1.0", "files", "Content", "level01.dat"), "level one, patched");
+        // The update can't stage its files where a file already stands.
+        var layout = new InstallLayout(folder);
+        Directory.CreateDirectory(layout.StagingRoot);
+        File.WriteAllText(layout.Staging("stable-1.1.0"), "");
+
+        var refresh = ui.Home.RefreshAsync();
+        (await ui.DialogAsync<ErrorDialogViewModel>()).Close(false);
+        await LauncherUi.UntilAsync(() => refresh.IsCompleted || ui.Main.Dialog is { Result.IsCompleted: false }, "the update to end");
+
+        Assert.True(refresh.IsCompleted, "the declined update was started again");
+        Assert.Equal("UPDATE", ui.Home.PrimaryText);
+    });
+
+    [Fact]
     public Task A_download_pauses_resumes_and_when_cancelled_is_kept_for_the_next_install() => LauncherUi.RunAsync(async () =>
     {
         await using var server = await StandIn.StartAsync();
@@ -218,6 +240,21 @@ public class LauncherTests
         Assert.Equal(destination, ui.Host.States.Load("dead-air")!.InstallPath);
         Assert.True(File.Exists(Path.Combine(destination, "DeadAir.exe")));
         Assert.False(File.Exists(Path.Combine(folder, "DeadAir.exe")));
+        Assert.Equal($"DEAD AIR was moved to {destination}.", ui.Main.Toast);
+
+        // A move that fails and is not retried leaves the game, and the library folder, where they were.
+        var blocked = Path.Combine(StandIn.TempFolder(), "Blocked");
+        Directory.CreateDirectory(blocked);
+        File.WriteAllText(Path.Combine(blocked, "Content"), "");
+        move = ui.Home.MoveInstallAsync();
+        dialog = await ui.DialogAsync<InstallLocationDialogViewModel>();
+        dialog.Path = blocked;
+        dialog.ConfirmCommand.Execute(null);
+        (await ui.DialogAsync<ErrorDialogViewModel>()).Close(false);
+        await move;
+        Assert.Equal(destination, ui.Host.States.Load("dead-air")!.InstallPath);
+        Assert.Equal(destination, ui.Host.Settings.InstallDirectory);
+        Assert.NotEqual($"DEAD AIR was moved to {blocked}.", ui.Main.Toast);
 
         var uninstall = ui.Home.UninstallAsync();
         var confirm = await ui.DialogAsync<ConfirmDialogViewModel>();
@@ -237,8 +274,20 @@ public class LauncherTests
         var ui = await LauncherUi.StartAsync(server);
         var copy = Path.Combine(StandIn.TempFolder(), "DEAD AIR");
         StandIn.CopyFolder(Path.Combine(server.GameFolder, "stable", "1.0.0", "files"), copy);
-        ui.Main.PickFolder = () => Task.FromResult<string?>(copy);
 
+        // A copy that can't be brought up to date, and isn't retried, is not linked.
+        var broken = Path.Combine(StandIn.TempFolder(), "DEAD AIR");
+        StandIn.CopyFolder(copy, broken);
+        Directory.Delete(Path.Combine(broken, "Content"), recursive: true);
+        File.WriteAllText(Path.Combine(broken, "Content"), "");
+        ui.Main.PickFolder = () => Task.FromResult<string?>(broken);
+        var locate = ui.Home.LocateGameAsync();
+        (await ui.DialogAsync<ErrorDialogViewModel>()).Close(false);
+        await locate;
+        Assert.Null(ui.Host.States.Load("dead-air"));
+        Assert.NotEqual("DEAD AIR was located and linked to the launcher.", ui.Main.Toast);
+
+        ui.Main.PickFolder = () => Task.FromResult<string?>(copy);
         await ui.Home.LocateGameAsync();
 
         Assert.Equal(copy, ui.Host.States.Load("dead-air")!.InstallPath);

@@ -480,6 +480,7 @@ public sealed class HomeViewModel : ObservableObject
             return;
         }
 
+        bool ok;
         if (candidate.NeedsMove)
         {
             // Protected source: the game can't be updated in place, so pick somewhere
@@ -495,18 +496,20 @@ public sealed class HomeViewModel : ObservableObject
                 return;
 
             var destination = Path.GetFullPath(move.Path);
-            _host.UpdateSettings(_host.Settings with { InstallDirectory = destination });
-            await RunAsync("Moving", ct => _host.Game.MoveAndImportAsync(candidate, destination, release, InstallReporter("Moving"), VerifyReporter(), ct));
+            ok = await RunAsync("Moving", ct => _host.Game.MoveAndImportAsync(candidate, destination, release, InstallReporter("Moving"), VerifyReporter(), ct));
+            if (ok)
+                _host.UpdateSettings(_host.Settings with { InstallDirectory = destination });
         }
         else
         {
             _host.UpdateSettings(_host.Settings with { InstallDirectory = candidate.Path });
-            await RunAsync("Importing", ct => _host.Game.ImportAsync(candidate, release, InstallReporter("Importing"), VerifyReporter(), ct));
+            ok = await RunAsync("Importing", ct => _host.Game.ImportAsync(candidate, release, InstallReporter("Importing"), VerifyReporter(), ct));
         }
 
         _main.Settings.Refresh();
         await RefreshAsync();
-        _main.ShowToast("DEAD AIR was located and linked to the launcher.");
+        if (ok)
+            _main.ShowToast("DEAD AIR was located and linked to the launcher.");
     }
 
     /// <summary>Move the installed game to another folder and keep it managed there.</summary>
@@ -535,11 +538,13 @@ public sealed class HomeViewModel : ObservableObject
             return;
         }
 
-        _host.UpdateSettings(_host.Settings with { InstallDirectory = destination });
-        await RunAsync("Moving", ct => _host.Game.RelocateAsync(destination, release, InstallReporter("Moving"), VerifyReporter(), ct));
+        var moved = await RunAsync("Moving", ct => _host.Game.RelocateAsync(destination, release, InstallReporter("Moving"), VerifyReporter(), ct));
+        if (moved)
+            _host.UpdateSettings(_host.Settings with { InstallDirectory = destination });
         _main.Settings.Refresh();
         await RefreshAsync();
-        _main.ShowToast($"DEAD AIR was moved to {destination}.");
+        if (moved)
+            _main.ShowToast($"DEAD AIR was moved to {destination}.");
     }
 
     private void TryCreateShortcuts(string installPath, bool desktop, bool startMenu)
@@ -652,8 +657,8 @@ public sealed class HomeViewModel : ObservableObject
             if (!await _main.ShowDialogAsync(dialog))
                 return;
 
-            _host.UpdateSettings(_host.Settings with { InstallDirectory = Path.GetFullPath(dialog.Path) });
-            await RunAsync("Moving", ct => _host.Game.MoveAndImportAsync(candidate, Path.GetFullPath(dialog.Path), release, InstallReporter("Moving"), VerifyReporter(), ct));
+            if (await RunAsync("Moving", ct => _host.Game.MoveAndImportAsync(candidate, Path.GetFullPath(dialog.Path), release, InstallReporter("Moving"), VerifyReporter(), ct)))
+                _host.UpdateSettings(_host.Settings with { InstallDirectory = Path.GetFullPath(dialog.Path) });
         }
 
         _main.Settings.Refresh();
@@ -794,7 +799,10 @@ public sealed class HomeViewModel : ObservableObject
                 IsBusy = false;
                 var retry = await _main.ShowErrorAsync(ex);
                 if (!retry)
+                {
+                    _autoUpdateCancelled = true;
                     return false;
+                }
             }
             finally
             {

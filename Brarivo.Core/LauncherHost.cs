@@ -53,7 +53,7 @@ public sealed class LauncherHost : IDisposable
     /// <summary>The manifest, release, and discovery operations over <see cref="Http"/>.</summary>
     public LauncherApiClient Api { get; }
 
-    /// <summary>The single writer of <c>install-state.json</c>.</summary>
+    /// <summary>The single writer of <c>installed.json</c>.</summary>
     public InstallStateStore States { get; }
 
     /// <summary>Finds and starts the installed game.</summary>

@@ -1,7 +1,7 @@
 namespace Brarivo.Core.Configuration;
 
 /// <summary>
-/// Where the launcher keeps its own state. Everything lives under %LOCALAPPDATA%\Ashborne\Launcher and never inside
+/// Where the launcher keeps its own state. Everything lives under %LOCALAPPDATA%\Brarivo\Launcher and never inside
 /// the game folder, so reinstalling the launcher cannot delete a player's logs or sessions.
 /// </summary>
 public sealed class AppPaths

@@ -2,7 +2,7 @@ namespace Brarivo.Core.Updating;
 
 /// <summary>
 /// The crash-safety contract. Written to disk (atomically) *before* any live file moves: if power dies
-/// between two renames, the journal says exactly which backups to put back, and the game vault is
+/// between two renames, the journal says exactly which backups to put back, and the install folder is
 /// never left half-replaced with no way back. An in-memory list of the same shape would buy nothing
 /// the instant the process is killed.
 /// </summary>

@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using Brarivo.Core.Api;
+using Brarivo.Core.Auth;
 using Brarivo.Core.Configuration;
 using Brarivo.Core.Platform;
 using Brarivo.Core.Updating;
@@ -137,7 +138,7 @@ public sealed class GameService
                     break; // the answer is the same on every channel
                 }
                 catch (LauncherException ex) when (ex.Kind == LauncherErrorKind.NotFound
-                    && ex.ServerCode == "not_released")
+                    && ex.ServerCode == LauncherException.NotReleasedCode)
                 {
                     comingSoon = true;
                     logger.LogInformation("{Game} is not released yet", config.GameId);
@@ -441,7 +442,7 @@ public sealed class GameService
         // anything on the command line shows up in Task Manager, crash dumps and the log.
         Dictionary<string, string>? environment = accountHandoff is null
             ? null
-            : new Dictionary<string, string> { ["BRARIVO_ACCOUNT_HANDOFF"] = accountHandoff };
+            : new Dictionary<string, string> { [AuthSession.GameHandoffVariable] = accountHandoff };
         await runner.LaunchAsync(manifest, layout.Root, [], verifyHash: false, environment: environment, cancellationToken: cancellationToken)
             .ConfigureAwait(false);
     }

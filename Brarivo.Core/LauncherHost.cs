@@ -99,7 +99,7 @@ public sealed class LauncherHost : IDisposable
         Settings = SettingsStore.Load();
 
         // The deployment's default channel applies only when the player has not chosen one.
-        if (Settings.Channels is null or { Count: 0 } && ReleaseChannels.IsValid(config.DefaultChannel) && config.DefaultChannel != "stable")
+        if (Settings.Channels is null or { Count: 0 } && ReleaseChannels.IsValid(config.DefaultChannel) && config.DefaultChannel != ReleaseChannels.Stable)
             Settings = SettingsStore.Sanitize(Settings with { Channels = new[] { config.DefaultChannel } });
 
         Auth = new AuthSession(config, tokens, loggerFactory.CreateLogger<AuthSession>());

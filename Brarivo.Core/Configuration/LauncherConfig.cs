@@ -30,7 +30,7 @@ public sealed record LauncherConfig
 
     public string GameId { get; init; } = "dead-air";
 
-    public string DefaultChannel { get; init; } = "stable";
+    public string DefaultChannel { get; init; } = ReleaseChannels.Stable;
 
     public string? StoreUrl { get; init; }
 

@@ -1,5 +1,7 @@
 using System.Text.Json.Serialization;
 
+using Brarivo.Manifest;
+
 namespace Brarivo.Core.Configuration;
 
 /// <summary>
@@ -10,7 +12,7 @@ public sealed record LauncherSettings
 {
     public string InstallDirectory { get; init; } = string.Empty;
 
-    public string Channel { get; init; } = "stable";
+    public string Channel { get; init; } = ReleaseChannels.Stable;
 
     public IReadOnlyList<string> Channels { get; init; } = [];
 

@@ -180,7 +180,7 @@ public sealed class SecureHttpClient : System.IDisposable
         }
         var status = (int)response.StatusCode;
         if (status == 404
-            && await ReadErrorCodeAsync(response).ConfigureAwait(false) == "not_released")
+            && await ReadErrorCodeAsync(response).ConfigureAwait(false) == LauncherException.NotReleasedCode)
         {
             throw new LauncherException(
                 LauncherErrorKind.NotFound,
@@ -188,7 +188,7 @@ public sealed class SecureHttpClient : System.IDisposable
                 "It will be available to install here on release day.",
                 retryable: false)
             {
-                ServerCode = "not_released",
+                ServerCode = LauncherException.NotReleasedCode,
             };
         }
         var error = status switch

@@ -259,7 +259,7 @@ public sealed class HomeViewModel : ObservableObject
         if (IsBusy) return;
         try
         {
-            _status = await _host.Game.RefreshAsync(_host.Settings.Channels ?? ["stable"], CancellationToken.None, _preferredChannel);
+            _status = await _host.Game.RefreshAsync(_host.Settings.Channels ?? [ReleaseChannels.Stable], CancellationToken.None, _preferredChannel);
         }
         catch (Exception ex)
         {
@@ -431,7 +431,7 @@ public sealed class HomeViewModel : ObservableObject
 
         // A game already on this PC at the chosen folder: reuse it instead of
         // re-downloading the whole thing.
-        var existing = ExistingInstalls.Inspect(path, InstallSource.GameFolder, null, "DeadAir.exe");
+        var existing = ExistingInstalls.Inspect(path, InstallSource.GameFolder, null, InstallPaths.GameExecutable);
         bool ok;
         if (existing is { HasExecutable: true })
         {
@@ -473,7 +473,7 @@ public sealed class HomeViewModel : ObservableObject
             return;
         var folder = InstallPaths.Suggest(picked);
 
-        var candidate = ExistingInstalls.Inspect(folder, InstallSource.GameFolder, null, "DeadAir.exe");
+        var candidate = ExistingInstalls.Inspect(folder, InstallSource.GameFolder, null, InstallPaths.GameExecutable);
         if (candidate is null)
         {
             _main.ShowToast("No DEAD AIR install was found in that folder.");
@@ -551,7 +551,7 @@ public sealed class HomeViewModel : ObservableObject
     {
         if (!desktop && !startMenu)
             return;
-        var game = Path.Combine(installPath, "DeadAir.exe");
+        var game = Path.Combine(installPath, InstallPaths.GameExecutable);
         if (!File.Exists(game))
             return;
         try
@@ -632,7 +632,7 @@ public sealed class HomeViewModel : ObservableObject
 
     private async Task OfferImportAsync()
     {
-        var candidates = ExistingInstalls.Find("DeadAir.exe");
+        var candidates = ExistingInstalls.Find(InstallPaths.GameExecutable);
         if (candidates.FirstOrDefault() is not { } candidate || _status?.Latest is not { } release)
             return;
 

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Brarivo.Core;
 using Brarivo.Core.Platform;
+using Brarivo.Core.Updating;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 namespace VelneTia.ViewModels;
@@ -133,7 +134,7 @@ public sealed partial class InstallLocationDialogViewModel : DialogViewModel
         {
             var drive = new DriveInfo(System.IO.Path.GetPathRoot(full)!);
             var free = drive.AvailableFreeSpace;
-            var needed = IsExistingInstall ? 256L * 1024 * 1024 : RequiredBytes + 256L * 1024 * 1024;
+            var needed = IsExistingInstall ? GameInstaller.SpaceMargin : RequiredBytes + GameInstaller.SpaceMargin;
             SpaceText = IsExistingInstall
                 ? $"{Bytes.Format(free)} free on {drive.Name.TrimEnd('\\')} · existing install detected"
                 : $"{Bytes.Format(free)} free on {drive.Name.TrimEnd('\\')}";

@@ -3,6 +3,7 @@ using Brarivo.Core.Api;
 using Brarivo.Core.Auth;
 using Brarivo.Core.Networking;
 using Brarivo.Core.SelfUpdate;
+using Brarivo.Manifest;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -379,7 +380,7 @@ public sealed class MainViewModel : ObservableObject
     /// </summary>
     public async Task<bool> CheckLauncherUpdateAsync(bool userInitiated)
     {
-        const string channel = "stable";
+        const string channel = ReleaseChannels.Stable;
         var checkUrl = _host.SelfUpdater.LatestCheckUrl(channel);
 
         try

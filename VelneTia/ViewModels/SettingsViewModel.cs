@@ -1,5 +1,6 @@
 using Brarivo.Core;
 using Brarivo.Core.Configuration;
+using Brarivo.Core.SelfUpdate;
 using Brarivo.Core.Updating;
 using Brarivo.Manifest;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -24,7 +25,7 @@ public sealed class SettingsViewModel : ObservableObject
 
     private static readonly Dictionary<string, string> ChannelHints = new()
     {
-        ["stable"] = "Tested releases. Recommended for everyone.",
+        [ReleaseChannels.Stable] = "Tested releases. Recommended for everyone.",
         ["beta"] = "The next update a little early. May have rough edges.",
         ["experimental"] = "Work in progress. Expect bugs and broken saves.",
     };
@@ -93,10 +94,10 @@ public sealed class SettingsViewModel : ObservableObject
 
     public IReadOnlyList<ChannelOption> Channels { get; }
 
-    public string? ChannelWarning => Current.Channels.Count(c => c != "stable") switch
+    public string? ChannelWarning => Current.Channels.Count(c => c != ReleaseChannels.Stable) switch
     {
         0 => null,
-        _ => "You will get " + string.Join(" and ", Current.Channels.Where(c => c != "stable").Select(ReleaseChannels.DisplayName))
+        _ => "You will get " + string.Join(" and ", Current.Channels.Where(c => c != ReleaseChannels.Stable).Select(ReleaseChannels.DisplayName))
              + " builds: they arrive earlier and may be less stable. The newest build across your channels is offered.",
     };
 
@@ -142,7 +143,7 @@ public sealed class SettingsViewModel : ObservableObject
             {
                 using var run = Registry.CurrentUser.CreateSubKey(RunKey);
                 if (value)
-                    run.SetValue("VelneTia", $"\"{Path.Combine(AppContext.BaseDirectory, "VelneTia.exe")}\"");
+                    run.SetValue("VelneTia", $"\"{Path.Combine(AppContext.BaseDirectory, LauncherSelfUpdater.LauncherExe)}\"");
                 else
                     run.DeleteValue("VelneTia", throwOnMissingValue: false);
             }

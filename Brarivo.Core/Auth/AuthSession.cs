@@ -55,9 +55,6 @@ public sealed class AuthSession(LauncherConfig config, ITokenStore store, ILogge
 
     private StoredSession? _session = store.Load();
     private SecureHttpClient? _http;
-    private LauncherConfig config = config;
-    private ITokenStore store = store;
-    private ILogger logger = logger;
 
     public void Attach(SecureHttpClient http) => _http = http;
 
@@ -65,8 +62,6 @@ public sealed class AuthSession(LauncherConfig config, ITokenStore store, ILogge
     public string? DisplayName => _session?.DisplayName;
 
     public event EventHandler? SignedOut;
-
-// --- sign-in -----------------------------------------------------------------------------
 
     /// <summary>
     /// Starts a browser sign-in and returns what to open. The app opens a page in the

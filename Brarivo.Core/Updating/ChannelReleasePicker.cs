@@ -1,7 +1,6 @@
 using Brarivo.Core.Api;
 using Brarivo.Manifest;
 using Microsoft.Extensions.Logging;
-using ManifestFile = Brarivo.Manifest.ManifestFile;
 
 namespace Brarivo.Core.Updating;
 

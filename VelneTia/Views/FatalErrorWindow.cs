@@ -26,7 +26,7 @@ public sealed class FatalErrorWindow : Window
 		};
 		close.Click += (_, _) => Close();
 
-		var panel = new StackPanel
+		Content = new StackPanel
 		{
 			Margin = new Thickness(32),
 			Spacing = 14,
@@ -37,6 +37,5 @@ public sealed class FatalErrorWindow : Window
 				close
 			}
 		};
-		Content = panel;
 	}
 }

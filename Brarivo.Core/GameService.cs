@@ -194,7 +194,7 @@ public sealed class GameService
         }
 
         ReleaseInfo? latestRelease = ChannelReleasePicker.Select(found, preferredChannel);
-        var latestAdvertisements = found
+        var channelReleases = found
             .OrderBy(r =>
             {
                 var index = 0;
@@ -215,25 +215,25 @@ public sealed class GameService
             SemVersion.Parse(latestRelease.MinimumLauncherVersion) > launcherVersion)
         {
             return new GameStatus(GameState.LauncherUpdateRequired, installed, latestRelease, false,
-                "This update needs a newer launcher.", recovery, ChannelReleases: latestAdvertisements);
+                "This update needs a newer launcher.", recovery, ChannelReleases: channelReleases);
         }
 
         if (installed is null)
         {
             return new GameStatus(GameState.NotInstalled, null, latestRelease, offline,
                 offline ? "Connect to the internet to install." : null, recovery,
-                ChannelReleases: latestAdvertisements);
+                ChannelReleases: channelReleases);
         }
 
         if (latestRelease is null || offline)
         {
             return new GameStatus(GameState.Ready, installed, latestRelease, true,
-                "Offline — playing the installed version.", recovery, ChannelReleases: latestAdvertisements);
+                "Offline — playing the installed version.", recovery, ChannelReleases: channelReleases);
         }
 
         var update = latestRelease.ReleaseId != installed.ReleaseId;
         return new GameStatus(update ? GameState.UpdateAvailable : GameState.Ready, installed,
-            latestRelease, false, null, recovery, ChannelReleases: latestAdvertisements);
+            latestRelease, false, null, recovery, ChannelReleases: channelReleases);
     }
 
     /// <summary>

@@ -39,6 +39,7 @@ var outcome = "--update-failed";
 var staging = Path.Combine(installDir, ".update-new");
 var backup = Path.Combine(installDir, ".update-old");
 var placed = new List<(string Live, bool HadOld)>();
+var keepBackup = false;
 try
 {
     await using (var stream = File.OpenRead(package))
@@ -83,13 +84,14 @@ catch (Exception ex)
         catch (Exception restore) when (restore is IOException or UnauthorizedAccessException)
         {
             Log($"Could not put back {live}: {restore.Message}");
+            keepBackup = true;
         }
     }
-    if (placed.Count > 0) Log("The previous files are back");
+    if (placed.Count > 0) Log(keepBackup ? $"Not every previous file is back; they are kept in {backup}" : "The previous files are back");
 }
 finally
 {
-    foreach (var folder in new[] { staging, backup })
+    foreach (var folder in keepBackup ? new[] { staging } : new[] { staging, backup })
         if (Directory.Exists(folder)) Directory.Delete(folder, recursive: true);
 }
 

@@ -112,7 +112,10 @@ public sealed class HomeViewModel : ObservableObject
         private set
         {
             if (SetProperty(ref _isBusy, value))
+            {
                 Notify();
+                OnPropertyChanged(nameof(ShowChannelPicker));
+            }
         }
     }
 
@@ -122,7 +125,10 @@ public sealed class HomeViewModel : ObservableObject
         private set
         {
             if (SetProperty(ref _showProgress, value))
+            {
                 OnPropertyChanged(nameof(CanRepair));
+                OnPropertyChanged(nameof(ShowChannelPicker));
+            }
         }
     }
 

@@ -80,7 +80,16 @@ public sealed partial class InstallLocationDialogViewModel : DialogViewModel
             }
         }
     }
-    public string? ExistingHint { get; private set; }
+    private string? _existingHint;
+    public string? ExistingHint
+    {
+        get => _existingHint;
+        private set
+        {
+            SetProperty(ref _existingHint, value);
+            OnPropertyChanged(nameof(HasExistingHint));
+        }
+    }
     public bool HasExistingHint => ExistingHint is not null;
     [ObservableProperty] private bool _createDesktopShortcut;
     [ObservableProperty] private bool _createStartMenuShortcut;

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.VisualTree;
 using Brarivo.Core;
 using Brarivo.Core.Updating;
 using Microsoft.Extensions.Logging.Abstractions;
@@ -83,6 +84,11 @@ public class LauncherTests
         dialog.Path = "";
         Assert.True(dialog.HasWarning);
         Assert.False(dialog.ConfirmCommand.CanExecute(null));
+        var existing = StandIn.TempFolder();
+        File.WriteAllText(Path.Combine(existing, "DeadAir.exe"), "");
+        dialog.Path = existing;
+        Assert.Contains(ui.Find<InstallLocationDialog>()!.GetVisualDescendants().OfType<TextBlock>(),
+            t => t.IsVisible && t.Text?.StartsWith("DEAD AIR is already installed here") == true);
         dialog.Path = folder;
         Assert.True(dialog.ConfirmCommand.CanExecute(null));
         dialog.ConfirmCommand.Execute(null);

@@ -1,3 +1,8 @@
+using Avalonia.Controls;
+using Avalonia.VisualTree;
+using VelneTia.ViewModels;
+using VelneTia.Views;
+
 namespace Brarivo.Tests;
 
 /// <summary>The Settings page over a real LauncherHost, as the launcher joins it.</summary>
@@ -38,6 +43,20 @@ public class SettingsTests
         Assert.True(settings.HasChannelWarning);
         await ui.Home.RefreshAsync();
         Assert.Equal(["1.0.0", "1.1.0-beta.1"], ui.Home.ChannelBuilds.Select(b => b.Release.Version));
+
+        // While an install runs, the channel picker is hidden.
+        ui.Main.NavigateCommand.Execute("home");
+        ComboBox Picker() => ui.Find<HomeView>()!.GetVisualDescendants().OfType<ComboBox>().Single();
+        Assert.True(Picker().IsVisible);
+        ui.Host.Pause.Pause();
+        var install = ui.Home.PrimaryCommand.ExecuteAsync(null);
+        var dialog = await ui.DialogAsync<InstallLocationDialogViewModel>();
+        dialog.Path = Path.Combine(StandIn.TempFolder(), "DEAD AIR");
+        dialog.ConfirmCommand.Execute(null);
+        await LauncherUi.UntilAsync(() => ui.Home.IsBusy, "the install to start");
+        Assert.False(Picker().IsVisible);
+        ui.Home.CancelCommand.Execute(null);
+        await install;
 
         settings.Channels.Single(c => c.Value == "stable").IsSelected = false;
         settings.Channels.Single(c => c.Value == "beta").IsSelected = false;

@@ -38,5 +38,6 @@ public static class SafeRelativePath
 
     /// <summary>The key two paths collide under on a case-insensitive disk (Windows, macOS).</summary>
     public static string CollisionKey(string relativePath) =>
-        relativePath.Replace('\\', '/').Trim('/').Normalize(NormalizationForm.FormC).ToUpperInvariant();
+        string.Join('/', relativePath.Replace('\\', '/').Split('/', StringSplitOptions.RemoveEmptyEntries).Where(s => s != "."))
+            .Normalize(NormalizationForm.FormC).ToUpperInvariant();
 }

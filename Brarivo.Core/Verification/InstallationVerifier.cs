@@ -87,7 +87,7 @@ public static class InstallationVerifier
             if (depth != VerifyDepth.Integrity) return false;
             // What the game will actually load, not the bystanders.
             return file.Type is "executable" or "binary"
-                   || string.Equals(file.Path, manifest.Executable, StringComparison.OrdinalIgnoreCase);
+                   || SafeRelativePath.CollisionKey(file.Path) == SafeRelativePath.CollisionKey(manifest.Executable);
         }
 
         long coveredBytes = files.Where(Covered).Sum(f => f.Size);

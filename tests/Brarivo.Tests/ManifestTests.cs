@@ -30,12 +30,14 @@ public class ManifestTests
         var root = Path.Combine(Path.GetTempPath(), "root");
         Assert.Equal(Path.Combine(root, "data", "a.pak"), SafeRelativePath.Resolve(root, @"data\./a.pak"));
         Assert.Equal(SafeRelativePath.CollisionKey("Data/A.pak"), SafeRelativePath.CollisionKey("data\\a.PAK"));
+        Assert.Equal(SafeRelativePath.CollisionKey("Data/A.pak"), SafeRelativePath.CollisionKey("Data//./A.pak"));
     }
 
     [Fact]
     public void A_manifest_with_a_bad_id_version_hash_or_a_duplicate_path_is_invalid()
     {
         Assert.Empty(ManifestValidator.Validate(Sample()));
+        Assert.Empty(ManifestValidator.Validate(Sample() with { Executable = "./DeadAir.exe" }));
         Assert.NotEmpty(ManifestValidator.Validate(Sample() with { GameId = "Dead Air" }));
         Assert.NotEmpty(ManifestValidator.Validate(Sample() with { Version = "1.2" }));
         var file = Sample().Files[0];

@@ -431,7 +431,7 @@ public sealed class GameService
                     retryable: true);
             }
 
-            states.Save(installed with { LastVerified = DateTimeOffset.UtcNow });
+            states.Save(installed = installed with { LastVerified = DateTimeOffset.UtcNow });
         }
 
         await RunPrerequisitesAsync(installed, manifest, layout, stage, cancellationToken)

@@ -232,7 +232,8 @@ public sealed class AuthSession(LauncherConfig config, ITokenStore store, ILogge
             // The server reports progress through the error code, not the status line.
             return (await response.Content.ReadFromJsonAsync<OAuthError>(Json, cancellationToken).ConfigureAwait(false))?.Error switch
             {
-                "authorization_pending" or "slow_down" => DevicePollResult.Pending,
+                "authorization_pending" => DevicePollResult.Pending,
+                "slow_down" => DevicePollResult.SlowDown,
                 "access_denied" => DevicePollResult.Denied,
                 _ => DevicePollResult.Expired,
             };
@@ -255,7 +256,12 @@ public sealed class AuthSession(LauncherConfig config, ITokenStore store, ILogge
             await Task.Delay(interval, cancellationToken).ConfigureAwait(false);
 
             var result = await PollDeviceSignInAsync(device, cancellationToken).ConfigureAwait(false);
-            if (result != DevicePollResult.Pending)
+            if (result == DevicePollResult.SlowDown)
+            {
+                // The server asks for fewer polls: five seconds more between them from now on.
+                interval += TimeSpan.FromSeconds(5);
+            }
+            else if (result != DevicePollResult.Pending)
             {
                 return result;
             }
@@ -320,8 +326,17 @@ public sealed class AuthSession(LauncherConfig config, ITokenStore store, ILogge
 
     public async Task SignOutAsync(CancellationToken cancellationToken)
     {
+        // A refresh on its way would store the session again after it is cleared: wait for it.
+        await _refreshLock.WaitAsync(cancellationToken).ConfigureAwait(false);
         var current = _session;
-        ClearSession();
+        try
+        {
+            ClearSession();
+        }
+        finally
+        {
+            _refreshLock.Release();
+        }
 
         if (current is null)
         {
@@ -435,6 +450,8 @@ public sealed class AuthSession(LauncherConfig config, ITokenStore store, ILogge
 public enum DevicePollResult
 {
     Pending,
+    /// <summary>Still pending, and the server asks the client to poll less often.</summary>
+    SlowDown,
     Approved,
     Denied,
     Expired,

@@ -76,8 +76,8 @@ public sealed class FileLoggerProvider : ILoggerProvider
     public void Dispose()
     {
         _queue.CompleteAdding();
-        _writer.Join(TimeSpan.FromSeconds(2));
-        _queue.Dispose();
+        if (_writer.Join(TimeSpan.FromSeconds(2)))
+            _queue.Dispose();
     }
 
     private sealed class FileLogger(FileLoggerProvider provider, string category) : ILogger

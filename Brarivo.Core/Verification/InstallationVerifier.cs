@@ -96,7 +96,7 @@ public static class InstallationVerifier
                          : files.Count;
 
         void Emit() => progress?.Report(new VerifyProgress(done, files.Count,
-            depth == VerifyDepth.Existence ? done : Interlocked.Read(ref bytes), totalBytes,
+            coveredBytes == 0 ? done : Interlocked.Read(ref bytes), totalBytes,
             corrupted.Count, missing.Count));
 
         async ValueTask CheckOneAsync(ManifestFile file, CancellationToken token)
@@ -109,7 +109,7 @@ public static class InstallationVerifier
             List<ManifestFile> target;
             if (!info.Exists || (info.Attributes & FileAttributes.ReparsePoint) != 0)
                 target = missing;
-            else if (info.Length != file.Size)
+            else if (depth != VerifyDepth.Existence && info.Length != file.Size)
                 target = corrupted;
             else if (!Covered(file))
                 target = healthy;

@@ -127,6 +127,12 @@ public class EngineTests
         // Integrity hashes only what the game loads; a size check still catches the truncated file.
         var integrity = await InstallationVerifier.VerifyAsync(manifest, root, VerifyDepth.Integrity);
         Assert.Equal(["b.pak"], integrity.Corrupted.Select(f => f.Path));
+
+        // A bare existence check passes the truncated file; a size check's progress still runs to its end.
+        Assert.Empty((await InstallationVerifier.VerifyAsync(manifest, root, VerifyDepth.Existence)).Corrupted);
+        var reports = new List<VerifyProgress>();
+        await InstallationVerifier.VerifyAsync(manifest, root, VerifyDepth.Quick, new SyncProgress<VerifyProgress>(reports.Add), parallelism: 1);
+        Assert.Equal(reports[^1].TotalBytes, reports[^1].BytesChecked);
     }
 
     private static async Task<(WebApplication App, List<string?> Ranges)> ServeAsync(byte[] body, bool ignoreRange = false)

@@ -113,11 +113,21 @@ public class LauncherTests
         await using var server = await StandIn.StartAsync();
         var ui = await LauncherUi.StartAsync(server);
         var folder = Path.Combine(StandIn.TempFolder(), "DEAD AIR");
-        await ui.InstallAsync(folder);
+        // The prerequisite's failure at install, not tried again, leaves it to the first PLAY.
+        var install = ui.Home.PrimaryCommand.ExecuteAsync(null);
+        var dialog = await ui.DialogAsync<InstallLocationDialogViewModel>();
+        dialog.Path = folder;
+        dialog.ConfirmCommand.Execute(null);
+        (await ui.DialogAsync<ErrorDialogViewModel>()).Close(false);
+        await install;
+        LauncherUi.MakeExecutable(folder);
+        var installed = ui.Host.States.Load("dead-air")!;
 
         await ui.Home.PrimaryCommand.ExecuteAsync(null);
 
         Assert.Equal("RUNNING", ui.Home.PrimaryText);
+        Assert.True(File.Exists(Path.Combine(folder, "Redist", "prereq.log")));
+        Assert.NotEqual(installed.LastVerified, ui.Host.States.Load("dead-air")!.LastVerified);
         Assert.Equal(WindowState.Minimized, ui.Window.WindowState);
         var handoff = Path.Combine(folder, "handoff.log");
         await LauncherUi.UntilAsync(() => File.Exists(handoff) && File.ReadAllText(handoff).Length > 0, "the game to start");

@@ -125,5 +125,12 @@ public sealed class SignInTests : IDisposable
         Assert.Equal(tokens[0], tokens[1]);
         await server.GrantAsync();
         Assert.Contains("dead-air", (await host.Api.GetAccountAsync(default)).OwnedGames);
+
+        // Signing out while a refresh is on its way leaves the account signed out.
+        using var again = server.NewHost(profile);
+        var refresh = again.Auth.GetAccessTokenAsync(default);
+        await again.Auth.SignOutAsync(default);
+        await refresh;
+        Assert.False(again.Auth.IsSignedIn);
     }
 }
